@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace FastText.Data
 {
-    public enum AlignmentOptions { Left, Center, Right }
+    public enum AlignmentOptions { Center }
 }
 
 namespace FastText
