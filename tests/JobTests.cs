@@ -12,6 +12,7 @@ public class JobTests
     [Fact]
     public void Start_BindsConfigFromFileAndDefaults_AndTicksTheBehaviour()
     {
+        Plugin.Log2 = null!;
         Directory.CreateDirectory("BepInEx/config");
         File.WriteAllText("BepInEx/config/PdFlIndicator.cfg", "[Text]\n# PdText = no\nPdText = ALL\n[Placement]\nTextScale = 2.5\n");
         try
