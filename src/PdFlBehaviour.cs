@@ -141,7 +141,7 @@ public sealed class PdFlBehaviour : MonoBehaviour
             }
 
             EnsureLabel();
-            if (_tm == null) return;
+            if (_tm == null) { _shownText = null; return; }   // no template yet: retry next tick
             var go = _tm.gameObject;
             if (!go.activeSelf) go.SetActive(true);
             FollowAnchor();          // follow before showing

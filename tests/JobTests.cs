@@ -114,8 +114,12 @@ public class JobTests
             Object.DestroyImmediate(game.Ui);                               // a scene reload
             game.MakeScene();
             Object.DestroyImmediate(game.Ui.transform.GetChild(1).gameObject);
+            elsewhere.gameObject.SetActive(false);
             game.Tick();
-            Assert.Equal("PD", game.Shown);                                 // from the text outside the root
+            Assert.Null(game.Label);                                        // no template yet ...
+            elsewhere.gameObject.SetActive(true);
+            game.Tick();
+            Assert.Equal("PD", game.Shown);                                 // ... then the text outside the root
         }
         finally { Object.DestroyImmediate(elsewhere.gameObject); }
     }
