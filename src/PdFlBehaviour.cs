@@ -91,7 +91,7 @@ public sealed class PdFlBehaviour : MonoBehaviour
     {
         // Status text follows the worst result: any break wins over near, and near wins over
         // all-exact.
-        string color =
+        string status =
             _brk > 0 ? Plugin.CfgClearText.Value :
             _near > 0 ? Plugin.CfgFlText.Value : Plugin.CfgPdText.Value;
         string format = Plugin.CfgFormat.Value ?? "";
@@ -112,7 +112,7 @@ public sealed class PdFlBehaviour : MonoBehaviour
             switch (format[i + 1])
             {
                 case '$': sb.Append('$'); i++; continue;
-                case 's': sb.Append(color); i++; continue;
+                case 's': sb.Append(status); i++; continue;
                 case 'e': sb.Append(_exact); i++; continue;
                 case 'n': sb.Append(_near); i++; continue;
                 case 'b': sb.Append(_brk); i++; continue;
@@ -319,10 +319,10 @@ public sealed class PdFlBehaviour : MonoBehaviour
             for (int i = t.childCount - 1; i >= 0; i--)
                 UnityEngine.Object.DestroyImmediate(t.GetChild(i).gameObject);
             // Strip every component except the transform, the FastText and its mesh filter/renderer.
-            var kids = go.GetComponents<UnityEngine.Component>();
-            for (int i = 0; i < kids.Length; i++)
+            var comps = go.GetComponents<UnityEngine.Component>();
+            for (int i = 0; i < comps.Length; i++)
             {
-                var c = kids[i];
+                var c = comps[i];
                 if (c == null) continue;
                 if (c.TryCast<UnityEngine.Transform>() != null) continue;     // must have
                 if (c.TryCast<FastText.FastText>() != null) continue;         // must have
@@ -365,15 +365,15 @@ public sealed class PdFlBehaviour : MonoBehaviour
         {
             var logic = ifapp.Game.LogicalNotePlayer._Qe;
             if (logic == null) return;
-            var h = logic._ve;
-            if (h == null) return;
-            var mem = h._cd;
+            var list = logic._ve;
+            if (list == null) return;
+            var mem = list._cd;
             if (mem == null) return;
             var obj = mem._object;
             if (obj == null) return;
             var arr = new Il2CppStructArray<_K._cH>(obj.Pointer);
             int idx = mem._index;
-            int len = h._Dd;
+            int len = list._Dd;
             // Bail out unless the slice [idx, idx+len) fits both the masked length and the array.
             // The 120,000 cap also bounds the debounce arrays.
             int total = mem._length & 0x7FFFFFFF;
