@@ -12,7 +12,7 @@ public static class NativeJudgementArray
 
     public static Span<JudgementRecord> View(Il2CppStructArray<_K._cH> root)
     {
-        Span<_K._cH> raw = (Span<_K._cH>)root;
+        Span<_K._cH> raw = root;
         if (raw.IsEmpty)
         {
             return Span<JudgementRecord>.Empty;
