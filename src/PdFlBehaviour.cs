@@ -21,7 +21,7 @@ public sealed class PdFlBehaviour : MonoBehaviour
     private static ManualLogSource L => Plugin.Log2;
 
     private float _nextTick;
-    private ifapp.Game.Scenes.Game.UI.ClearStateContainer? _csc;
+    private ClearStateContainer? _csc;
     private FastText.FastText? _tm;
     private string? _shownText;   // last applied label text (null = none)
     private int _exact, _exactBig, _exactSmall, _near, _brk;
@@ -363,7 +363,7 @@ public sealed class PdFlBehaviour : MonoBehaviour
         _exact = _exactBig = _exactSmall = _near = _brk = 0;
         try
         {
-            var logic = ifapp.Game.LogicalNotePlayer._Qe;
+            var logic = LogicalNotePlayer._Qe;
             if (logic == null) return;
             var list = logic._ve;
             if (list == null) return;
